@@ -60,13 +60,13 @@ namespace Tests
             var replace = Bytes(program, "Unchated4Replaces");
             // Between the matches stands the pattern with its last byte changed, which must stay.
             var nearMiss = find.Take(find.Length - 1).Append((byte)~find[^1]).ToArray();
-            var original = Filler(5).Concat(find).Concat(nearMiss).Concat(find).Concat(Filler(9)).ToArray();
+            byte[] Around(byte[] match) => Filler(5).Concat(match).Concat(nearMiss).Concat(match).Concat(Filler(9)).ToArray();
+            var original = Around(find);
             var path = Write(original);
 
             Run(program, path);
 
-            var patched = Filler(5).Concat(replace).Concat(nearMiss).Concat(replace).Concat(Filler(9)).ToArray();
-            Assert.Equal(patched, File.ReadAllBytes(path));
+            Assert.Equal(Around(replace), File.ReadAllBytes(path));
             var backup = Path.Combine(folder, "eboot.bak");
             if (takesBackup)
                 Assert.Equal(original, File.ReadAllBytes(backup));
