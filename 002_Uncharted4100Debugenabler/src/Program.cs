@@ -41,7 +41,7 @@ namespace Uncharted_4_1._00_Debug_enabler
             return true;
         }
 
-        private static void Fallout4PatchFile(string originalFile, string patchedFile)
+        private static void Unchated4PatchFile(string originalFile, string patchedFile)
         {
             if (Path.GetDirectoryName(patchedFile) == null)
                 return;
@@ -74,7 +74,7 @@ namespace Uncharted_4_1._00_Debug_enabler
             
             foreach (string path in args)
             {
-                Fallout4PatchFile(path, path);
+                Unchated4PatchFile(path, path);
             }
         }
     }
