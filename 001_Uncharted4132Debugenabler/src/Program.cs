@@ -58,7 +58,7 @@ namespace Uncharted_4_1._32_Debug_enabler
             {
                 // Copy throws if the .bak already exists or the name has no ".bin", so that file
                 // is never patched.
-                File.Copy(file, file.ToString().Replace(".bin", ".bak"));
+                File.Copy(file, file.Replace(".bin", ".bak"));
                 Unchated4PatchFile(file, file);
             }
 

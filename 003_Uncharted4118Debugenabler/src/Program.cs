@@ -57,7 +57,7 @@ namespace Uncharted_4_1._18_Debug_enabler
             {
                 // The backup is taken before patching. File.Copy throws if the backup already
                 // exists, so a second run stops before the file is rewritten.
-                File.Copy(param, param.ToString().Replace(".bin", ".bak"));
+                File.Copy(param, param.Replace(".bin", ".bak"));
                 Unchated4PatchFile(param, param);
             }
         }
